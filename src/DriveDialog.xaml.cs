@@ -5,23 +5,6 @@ using Microsoft.Win32;
 
 namespace GalviTo;
 
-/// <param name="AllDisks">True for every local disk the operating system mounts as fixed.</param>
-/// <param name="Folders">The folders to share when <paramref name="AllDisks"/> is false.</param>
-/// <param name="Writable">False lets the drive be read and nothing else.</param>
-public sealed record DriveChoice(bool AllDisks, IReadOnlyList<string> Folders, bool Writable)
-{
-    /// <summary>
-    /// The folders this choice amounts to: every mounted disk of the computer, or the
-    /// folders that were picked. Empty when nothing would be shared.
-    /// </summary>
-    public IReadOnlyList<string> Shares() => AllDisks
-        ? DriveInfo.GetDrives()
-            .Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
-            .Select(d => d.RootDirectory.FullName)
-            .ToList()
-        : Folders;
-}
-
 /// <summary>
 /// Asks which of this computer's files the other one may work with.
 /// </summary>
