@@ -10,9 +10,15 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
     private static readonly (uint Id, string Name, int X, int Width, int Height, bool Primary)[] Monitors =
         [(1, "Display 1", 0, 1280, 720, true), (2, "Display 2", 1280, 1024, 768, false)];
 
+    /// <summary>Each monitor's picture, made once.</summary>
+    private static readonly byte[][] Pictures = Monitors.Select(Picture).ToArray();
+
     private readonly CancellationTokenSource _closing = new();
     private readonly Dictionary<int, CancellationTokenSource> _transfers = [];
     private bool _ended;
+    /// <summary>The monitors shown, repainted every second like a still screen.</summary>
+    private uint[] _shown = [];
+    private Timer? _repaint;
 
     public bool Established { get; private set; }
 
@@ -73,7 +79,8 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
                 ["id"] = m.Id, ["name"] = m.Name, ["width"] = m.Width, ["height"] = m.Height, ["primary"] = m.Primary,
             }).ToArray()),
         });
-        Frame(Monitors[0].Id);
+        Show([Monitors[0].Id]);
+        _repaint = new Timer(_ => { lock (Service.Lock) if (Established) Show(_shown); }, null, 1000, 1000);
         Emit(Cursor());
         Service.SessionStarted(this);
     }
@@ -85,6 +92,7 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
         {
             Established = false;
             _ended = true;
+            _repaint?.Dispose();
             Emit(new JsonObject { ["event"] = "closed", ["reason"] = reason });
         }
     }
@@ -92,6 +100,7 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
     public override void Close()
     {
         _closing.Cancel();
+        lock (Service.Lock) _repaint?.Dispose();
         base.Close();
     }
 
@@ -100,7 +109,7 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
         switch ((string?)command["cmd"])
         {
             case "select_monitor":
-                Frame((uint?)command["id"] ?? Monitors[0].Id);
+                Show([(uint?)command["id"] ?? Monitors[0].Id]);
                 break;
             case "select_all":
                 Emit(new JsonObject
@@ -111,7 +120,7 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
                         ["id"] = m.Id, ["x"] = m.X, ["y"] = 0, ["width"] = m.Width, ["height"] = m.Height,
                     }).ToArray()),
                 });
-                foreach (var monitor in Monitors) Frame(monitor.Id);
+                Show(Monitors.Select(m => m.Id).ToArray());
                 break;
             case "drive_share":
                 Emit(new JsonObject { ["event"] = "drive", ["drive"] = "Z:" });
@@ -136,27 +145,38 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
         }
     }
 
-    /// <summary>A plain generated picture of one monitor, as BGRA through the frame callback.</summary>
-    private unsafe void Frame(uint id)
+    /// <summary>Sends the picture of each monitor shown, as BGRA through the frame callback.</summary>
+    private unsafe void Show(uint[] shown)
     {
-        var monitor = Monitors.FirstOrDefault(m => m.Id == id);
-        if (monitor.Width == 0) return;
-        Post(() =>
+        _shown = shown;
+        foreach (var id in shown)
         {
-            var (width, height) = (monitor.Width, monitor.Height);
-            var pixels = new byte[width * height * 4];
-            for (var y = 0; y < height; y++)
-                for (var x = 0; x < width; x++)
-                {
-                    var at = (y * width + x) * 4;
-                    pixels[at] = (byte)(x * 255 / width);
-                    pixels[at + 1] = (byte)(y * 255 / height);
-                    pixels[at + 2] = (byte)(id * 90);
-                    pixels[at + 3] = 255;
-                }
-            fixed (byte* bgra = pixels)
-                ((delegate* unmanaged[Cdecl]<nint, uint, nint, int, int, int, void>)frames)(Context, id, (nint)bgra, width, height, width * 4);
-        });
+            var index = Array.FindIndex(Monitors, m => m.Id == id);
+            if (index < 0) continue;
+            var (width, height) = (Monitors[index].Width, Monitors[index].Height);
+            Post(() =>
+            {
+                fixed (byte* bgra = Pictures[index])
+                    ((delegate* unmanaged[Cdecl]<nint, uint, nint, int, int, int, void>)frames)(Context, id, (nint)bgra, width, height, width * 4);
+            });
+        }
+    }
+
+    /// <summary>A plain generated picture: a gradient, tinted differently on each monitor.</summary>
+    private static byte[] Picture((uint Id, string Name, int X, int Width, int Height, bool Primary) monitor)
+    {
+        var (width, height) = (monitor.Width, monitor.Height);
+        var pixels = new byte[width * height * 4];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var at = (y * width + x) * 4;
+                pixels[at] = (byte)(x * 255 / width);
+                pixels[at + 1] = (byte)(y * 255 / height);
+                pixels[at + 2] = (byte)(monitor.Id * 90);
+                pixels[at + 3] = 255;
+            }
+        return pixels;
     }
 
     /// <summary>A small arrow: black outline, white inside, transparent around it.</summary>
