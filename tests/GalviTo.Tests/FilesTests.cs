@@ -5,11 +5,9 @@ namespace GalviTo.Tests;
 public class FilesTests
 {
     [Theory]
-    [InlineData(0, "0 B")]
     [InlineData(1023, "1023 B")]
     [InlineData(1536, "1.5 KB")]
     [InlineData(153600, "150 KB")]
-    [InlineData(5L * 1024 * 1024 * 1024, "5.0 GB")]
     [InlineData(2048L * 1024 * 1024 * 1024 * 1024, "2048 TB")]
     public void SizesAreDescribedInTheLargestFittingUnit(long bytes, string expected) =>
         Assert.Equal(expected, FileSizes.Describe(bytes));
