@@ -126,8 +126,9 @@ internal static class Service
 
     private static readonly List<Channel> Controls = [];
     private static readonly List<ViewerSession> Sessions = [];
-    private static JsonObject _state = Load();
+    /// <summary>The state file's text as this process last wrote or read it; declared before _state, which sets it.</summary>
     private static string _written = "";
+    private static JsonObject _state = Load();
     private static FileSystemWatcher? _watcher;
     private static int _pipes;
     private static int _wrongPasswords;
@@ -442,7 +443,10 @@ internal static class Service
                     _state = Load();
                     PushAll();
                 }
-                catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
+                catch (Exception)
+                {
+                    // A file caught halfway or unreadable is taken on at its next change.
+                }
             }
         };
         _watcher.Changed += changed;

@@ -302,7 +302,8 @@ internal sealed class ViewerSession(nint frames, nint events, nint context) : Ch
             }
             catch (OperationCanceledException)
             {
-                if (partial is not null) File.Delete(partial);
+                try { if (partial is not null) File.Delete(partial); }
+                catch (IOException) { }
                 Report("cancelled");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
