@@ -333,11 +333,6 @@ internal static class Service
         }
     }
 
-    public static void SessionEnded()
-    {
-        lock (Lock) PushAll();
-    }
-
     public static void Log(string side, JsonObject command)
     {
         var shown = command.DeepClone().AsObject();
