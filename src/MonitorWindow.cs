@@ -82,7 +82,7 @@ internal sealed class MonitorWindow : Window
         _viewer = viewer;
         MonitorId = monitorId;
         Title = title;
-        Background = (Brush)Application.Current.FindResource("StageFill");
+        SetResourceReference(BackgroundProperty, "StageFill");
         Width = 960;
         // Aspect 16:9 gives 960 / 1.78 = 540, plus 40 = 580. The 0.2 floor and the 320–900 clamp
         // bound the result; an aspect of 0 gives 900 + 40.
