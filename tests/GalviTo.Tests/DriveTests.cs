@@ -79,9 +79,11 @@ public class DriveTests
     [Fact]
     public void ABrokenDriveSectionReadsAsTheDefault()
     {
-        UserFiles.Write("drives.json", JsonNode.Parse("""{"333333333":{"all_disks":"yes"},"444444444":{"folders":[null,"/x"]}}""")!);
+        UserFiles.Write("drives.json", JsonNode.Parse("""{"333333333":{"all_disks":"yes"},"444444444":{"active":true,"writable":true,"folders":[null,5,"/x"]}}""")!);
 
         Assert.Equal((DriveChoice.Default, false), DriveStore.Load(333333333));
-        Assert.Equal(["/x"], DriveStore.Load(444444444).choice.Folders);
+        var (choice, active) = DriveStore.Load(444444444);
+        Assert.Equal(["/x"], choice.Folders);
+        Assert.True(choice.Writable && active);
     }
 }
