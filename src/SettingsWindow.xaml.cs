@@ -89,6 +89,7 @@ public partial class SettingsWindow : Window
         catch (ServiceException e) when (e.Code == "organization_required")
         {
             OrganizationPanel.Visibility = Visibility.Visible;
+            IsEnabled = true;
             OrganizationBox.Focus();
             return false;
         }
