@@ -185,12 +185,15 @@ internal static class Service
             case "enroll":
                 var code = ((string?)command["code"])?.Trim() ?? "";
                 if (code.Length == 0) throw new Refused("invalid_code", "The enrollment code is not valid.");
+                var organization = ((string?)command["organization"])?.Trim() ?? "";
+                if (organization.Length == 0)
+                    throw new Refused("organization_required", "Name the organization this code belongs to.");
                 var id = NewPointId();
                 _state["connection"] = "connected";
                 _state["server_host"] = (string?)command["host"];
                 _state["server_port"] = (int?)command["port"];
                 _state["point_id"] = id;
-                _state["organization"] = (string?)command["organization"] ?? "Default organization";
+                _state["organization"] = organization;
                 _state["points"] = new JsonArray(
                     Point(id, (string)_state["name"]!, true, true, Version),
                     Point(NewPointId(), "Remote computer (this machine)", true, false, Version),
