@@ -92,7 +92,8 @@ internal static class DriveStore
             if (section is null) return (DriveChoice.Default, false);
             // Entries that are not strings are dropped, and a missing "folders" list reads as
             // empty.
-            var folders = (section["folders"] as JsonArray)?.OfType<JsonValue>().Select(f => f.TryGetValue(out string? s) ? s : null).OfType<string>().ToList()
+            var folders = (section["folders"] as JsonArray)?.OfType<JsonValue>()
+                          .Select(f => f.TryGetValue(out string? s) ? s : null).OfType<string>().ToList()
                           ?? new List<string>();
             return (new DriveChoice((bool?)section["all_disks"] ?? false, folders, (bool?)section["writable"] ?? false),
                 (bool?)section["active"] ?? false);
