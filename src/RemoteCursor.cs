@@ -34,7 +34,7 @@ internal static class RemoteCursor
             Planes = 1,
             BitCount = 32,
             // BI_BITFIELDS with straight alpha: the high byte is real opacity.
-            Compression = 3,
+            Compression = BI_BITFIELDS,
             RedMask = 0x00FF0000,
             GreenMask = 0x0000FF00,
             BlueMask = 0x000000FF,
@@ -105,7 +105,7 @@ internal static class RemoteCursor
         public uint ClrUsed, ClrImportant;
         public uint RedMask, GreenMask, BlueMask, AlphaMask;
         public uint CsType;
-        public int E0, E1, E2, E3, E4, E5, E6, E7, E8;
+        public int RedX, RedY, RedZ, GreenX, GreenY, GreenZ, BlueX, BlueY, BlueZ;
         public uint GammaRed, GammaGreen, GammaBlue;
         public uint Intent, ProfileData, ProfileSize, Reserved;
     }
