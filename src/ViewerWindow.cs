@@ -396,12 +396,11 @@ public partial class ViewerWindow
     private void ShowConnection()
     {
         if (!_established) return;
-        string password = _connectedText;
         bool direct = _direct == true;
         string note = direct
             ? "The session travels directly between the two computers."
             : "The session travels through the server. It moves to a direct connection when one can be established.";
-        string sentence = direct ? password + "  ·  Direct" : password + "  ·  Relayed";
+        string sentence = direct ? _connectedText + "  ·  Direct" : _connectedText + "  ·  Relayed";
         StatusText.Text = _codec is null ? sentence : sentence + "  ·  " + _codec;
         StatusText.ToolTip = note;
     }
