@@ -93,17 +93,17 @@ internal sealed class MonitorWindow : Window
         Picture = new Image
         {
             Stretch = Stretch.Uniform,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Cursor = System.Windows.Input.Cursors.Arrow,
+            Cursor = Cursors.Arrow,
         };
         RenderOptions.SetBitmapScalingMode(Picture, BitmapScalingMode.HighQuality);
 
         Surface = new MonitorSurface(Picture);
 
-        var canvas = new Grid();
-        canvas.Children.Add(Picture);
-        Content = canvas;
+        var grid = new Grid();
+        grid.Children.Add(Picture);
+        Content = grid;
 
         Picture.MouseMove += (_, e) => _viewer.PictureMouseMove(monitorId, Picture, e);
         // Capture keeps moves and the release arriving when a drag leaves the picture.
