@@ -165,7 +165,7 @@ public partial class AdminWindow : Window
     {
         var tag = (string?)((ComboBoxItem)box.SelectedItem).Tag;
         // An empty tag becomes JSON null, meaning no limit. "In 1 day" sends 86400 seconds.
-        return string.IsNullOrEmpty(tag) ? null : (JsonNode)long.Parse(tag);
+        return string.IsNullOrEmpty(tag) ? null : long.Parse(tag);
     }
 
     private async void CreateCode_Click(object sender, RoutedEventArgs e)

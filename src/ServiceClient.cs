@@ -129,7 +129,7 @@ public sealed class ServiceClient : IDisposable
         // Ids start at 1 and are unique across threads.
         ulong id = (ulong)Interlocked.Increment(ref _nextId);
         // The caller's object is modified; any id it already had is overwritten.
-        command["id"] = (JsonNode)id;
+        command["id"] = id;
         var waiting = new TaskCompletionSource<JsonNode?>();
         // Registered before sending, so a response that arrives at once on the callback thread
         // finds it.
