@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace GalviTo;
 
 /// <summary>
-/// Asks for the control password of a point that requires one (§8.7.4).
+/// Asks for the control password of a point that requires one.
 /// </summary>
 public partial class PasswordDialog : Window
 {

@@ -6,8 +6,8 @@ using static GalviTo.Native;
 namespace GalviTo;
 
 /// <summary>
-/// The control panel's link to the one galviTo service (docs/protocol.md
-/// §6.1): reach the same point list, start sessions, administer. It opens its
+/// The control panel's link to the one galviTo service: reach the same
+/// point list, start sessions, administer. It opens its
 /// own service connection; closing the panel never ends or leaves a session.
 /// </summary>
 public sealed class ServiceClient : IDisposable
@@ -145,7 +145,7 @@ public sealed class ServiceClient : IDisposable
         return waiting.Task;
     }
 
-    /// <summary>Runs an administration sub-operation (service/protocol.md §6.1).</summary>
+    /// <summary>Runs an administration sub-operation.</summary>
     public Task<JsonNode?> Admin(JsonObject op) =>
         Request(new JsonObject { ["cmd"] = "admin", ["op"] = op });
 

@@ -4,8 +4,8 @@ using System.Windows;
 namespace GalviTo;
 
 /// <summary>
-/// Enrollment, name and password (docs/protocol.md §6.1, service/protocol.md
-/// §6.1). These administer this computer as a whole, hence admin rights.
+/// Enrollment, name and password. These administer this computer as a
+/// whole, hence admin rights.
 /// </summary>
 public partial class SettingsWindow : Window
 {
