@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Forms = System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
 
 namespace GalviTo;
